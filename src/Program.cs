@@ -33,7 +33,7 @@ static class Program
     Application.EnableVisualStyles();
     // 예전 버전은 C:\GyeolPC 에 깔았다 — 거기도 찾아본다.
     string bv = BundledVersion();
-    // With --no-run nothing is checked, so it always reinstalls.
+    // With --no-run the versions are not checked, so it always reinstalls.
     if (run)
       foreach (string d in new[] { dir, @"C:\GyeolPC" })
       { string exe = Path.Combine(d, "GyeolPC.exe");
@@ -49,6 +49,8 @@ static class Program
           dir = d; StopGyeol(); break;   // 찾은 자리를 새로 깐다
         }
       }
+    // --no-run 으로 깔 때도(앱이 스스로 시작한 업데이트 등) 깔려 있는 자리면 실행 중인 결 PC 를 먼저 끈다.
+    else if (File.Exists(Path.Combine(dir, "GyeolPC.exe"))) StopGyeol();
     // 그 밖에는 진행 창을 보여 주며 설치한다.
     Form f = new Form();
     f.Text = "결 - GetGyeol 설치"; f.ClientSize = new Size(440, 150); f.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -82,12 +84,11 @@ static class Program
     return 0;
   }
 
-  // 결 PC 꾸러미를 dir + ".new" 에 푼 뒤 dir 로 옮긴다(예전 설치는 먼저 지운다).
+  // 결 PC 꾸러미를 dir + ".new" 에 푼 뒤 dir 로 옮긴다(예전 설치는 새 것이 다 풀린 뒤에 치운다).
   // 꾸러미의 맨 위 폴더 한 단계는 떼고 푼다.
   static void Extract(BackgroundWorker w)
-  { string nw = dir + ".new";
+  { string nw = dir + ".new", old = dir + ".old";
     if (Directory.Exists(nw)) Directory.Delete(nw, true);
-    if (Directory.Exists(dir)) Directory.Delete(dir, true);   // 예전 버전을 치운다
     Directory.CreateDirectory(nw);
     // The trailing separator keeps a sibling such as "GyeolPC.new2" from passing the prefix check
     // below.
@@ -122,8 +123,13 @@ static class Program
     }
     if (!File.Exists(Path.Combine(nw, "GyeolPC.exe")))
       throw new IOException("꾸러미에 결 PC 가 없어요.");
-    // Directory.Move fails if dir already exists, which is why it is deleted before extracting.
-    Directory.Move(nw, dir);
+    // Directory.Move fails if dir already exists. The old install is moved aside whole first, so a
+    // locked file stops the install before anything is lost; it is put back if the new one can't
+    // move in, and deleted once it has.
+    if (Directory.Exists(old)) Directory.Delete(old, true);
+    if (Directory.Exists(dir)) Directory.Move(dir, old);   // 예전 버전을 치운다
+    try { Directory.Move(nw, dir); } catch { if (Directory.Exists(old)) Directory.Move(old, dir); throw; }
+    try { if (Directory.Exists(old)) Directory.Delete(old, true); } catch { }
     w.ReportProgress(100);
   }
 

@@ -67,13 +67,16 @@ public class InstallerTests : IDisposable
     Assert.Equal(0, Setup("--dir", X));
     Assert.Equal(kept, File.Exists(mine));
     Assert.Equal(kept ? installed : "1.9.0", Version());
+    Assert.False(Directory.Exists(X + ".old"));
     Assert.NotEmpty(Opened());
   }
 
   [Fact]
-  public void FailureExitsWithOne()
-  { File.WriteAllText(X, "");   // a regular file where a folder must go
-    Assert.Equal(1, Setup("--no-run", "--dir", Path.Combine(X, "sub")));
-    Assert.True(File.Exists(X));
+  public void FailureExitsWithOneAndKeepsTheOldInstall()
+  { Assert.Equal(0, Setup("--no-run", "--dir", X));
+    File.WriteAllText(X + ".new", "");   // a regular file where the new folder must go
+    Assert.Equal(1, Setup("--no-run", "--dir", X));
+    Assert.True(File.Exists(Path.Combine(X, "GyeolPC.exe")));
+    Assert.Equal("1.9.0", Version());
   }
 }
