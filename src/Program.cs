@@ -92,7 +92,7 @@ static class Program
     Directory.CreateDirectory(nw);
     // The trailing separator keeps a sibling such as "GyeolPC.new2" from passing the prefix check
     // below.
-    string followRoot = Path.GetFullPath(nw) + Path.DirectorySeparatorChar;
+    string root = Path.GetFullPath(nw) + Path.DirectorySeparatorChar;
     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("app.zip"))
     using (ZipArchive zip = new ZipArchive(s, ZipArchiveMode.Read))
     { int total = zip.Entries.Count, n = 0;
@@ -106,7 +106,7 @@ static class Program
         string rel = full.Substring(slash + 1);
         if (rel.Length == 0) continue;
         string target = Path.GetFullPath(Path.Combine(nw, rel.Replace('/', Path.DirectorySeparatorChar)));
-        if (!target.StartsWith(followRoot, StringComparison.OrdinalIgnoreCase))
+        if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
           throw new IOException("꾸러미 안의 길이 이상해요."); //  ../ 로 빠져나가려는 것을 막는다
         if (full.EndsWith("/"))   // 빈 폴더 항목
           Directory.CreateDirectory(target);
