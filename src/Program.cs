@@ -57,12 +57,12 @@ static class Program
     f.MaximizeBox = false; f.MinimizeBox = false; f.StartPosition = FormStartPosition.CenterScreen;
     f.Font = new Font("Malgun Gothic", 10); f.BackColor = Color.White;
     try { f.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-    Label l1 = new Label(); l1.Text = "결(GetGyeol)을 설치하고 있어요"; l1.Font = new Font("Malgun Gothic", 13, FontStyle.Bold);
-    l1.SetBounds(22, 20, 400, 30);
-    Label l2 = new Label(); l2.Text = "1분쯤 걸립니다. 끝나면 스스로 열립니다."; l2.ForeColor = Color.FromArgb(90, 90, 100);
-    l2.SetBounds(22, 54, 400, 24);
+    Label heading = new Label(); heading.Text = "결(GetGyeol)을 설치하고 있어요"; heading.Font = new Font("Malgun Gothic", 13, FontStyle.Bold);
+    heading.SetBounds(22, 20, 400, 30);
+    Label note = new Label(); note.Text = "1분쯤 걸립니다. 끝나면 스스로 열립니다."; note.ForeColor = Color.FromArgb(90, 90, 100);
+    note.SetBounds(22, 54, 400, 24);
     ProgressBar bar = new ProgressBar(); bar.SetBounds(22, 92, 396, 22); bar.Maximum = 100;
-    f.Controls.Add(l1); f.Controls.Add(l2); f.Controls.Add(bar);
+    f.Controls.Add(heading); f.Controls.Add(note); f.Controls.Add(bar);
     string err = null; bool done = false;
     BackgroundWorker w = new BackgroundWorker();
     w.WorkerReportsProgress = true;
