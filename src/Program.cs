@@ -67,8 +67,8 @@ static class Program
     BackgroundWorker w = new BackgroundWorker();
     w.WorkerReportsProgress = true;
     w.DoWork += delegate { Extract(w); };
-    // ProgressBar.Value throws above Maximum (100).
-    w.ProgressChanged += delegate(object o, ProgressChangedEventArgs e) { bar.Value = Math.Min(100, e.ProgressPercentage); };
+    // ProgressBar.Value throws above Maximum.
+    w.ProgressChanged += delegate(object o, ProgressChangedEventArgs e) { bar.Value = Math.Min(bar.Maximum, e.ProgressPercentage); };
     w.RunWorkerCompleted += delegate(object o, RunWorkerCompletedEventArgs e)
     { if (e.Error != null) err = e.Error.Message; done = true; f.Close(); };
     f.Shown += delegate { w.RunWorkerAsync(); };
